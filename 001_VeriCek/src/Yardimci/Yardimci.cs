@@ -36,7 +36,7 @@ internal static class KoltukKimligi
             // A missing or empty SID yields no label rather than a hash of an empty string.
             return sid is { Length: > 0 } ? Ozet(sid) : null;
         }
-        catch (Exception h) when (h is SecurityException or UnauthorizedAccessException)
+        catch (Exception h) when (h is SecurityException or UnauthorizedAccessException or PlatformNotSupportedException)
         {
             /* Kimlik okunamazsa koltuk kullanici etiketi olmadan acilir. */
             return null;
