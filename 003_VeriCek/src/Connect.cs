@@ -45,6 +45,14 @@ namespace VeriCek
         }
         public Connect() { Log.Write("Connect instance ctor"); }
 
+        public void OnConnection(object Application, Extensibility.ext_ConnectMode ConnectMode, object AddInInst, ref Array custom)
+        {
+            App = (Excel.Application)Application;
+            LogoBaglam.Uygulama = App;
+            _dblHandler = OnSheetDblClick;
+            App.SheetBeforeDoubleClick += _dblHandler;
+        }
+
         public void OnDisconnection(Extensibility.ext_DisconnectMode removeMode, ref Array custom)
         {
             try { if (App != null && _dblHandler != null) { App.SheetBeforeDoubleClick -= _dblHandler; _dblHandler = null; } } catch { }

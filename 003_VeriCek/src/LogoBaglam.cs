@@ -86,7 +86,7 @@ namespace VeriCek
 
         private static string SonDosya()
         {
-            return Path.Combine(Store.Root(), "logo-secim.json");
+            return Path.Combine(Store.Root(""), "logo-secim.json");
         }
 
         private static string _sonYol;
