@@ -41,7 +41,10 @@ namespace VeriCek
             }
         }
 
-        /// <summary>Adresi varsayılan tarayıcıda açar.</summary>
-        public static void Ac(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        /// <summary>Adresi varsayılan tarayıcıda açar (Linux'ta masaüstünün açıcısı xdg-open ile; Mono'nun
+        /// kabuk yürütmesi orada adres açamaz).</summary>
+        public static void Ac(string url) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }
+            : new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
     }
 }
