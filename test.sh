@@ -11,7 +11,7 @@ while read -r f p; do failed=$((failed+f)); passed=$((passed+p)); done < <(
   echo "$out" | sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+),.*/\1 \2/p')
 # net48 tests: xunit's console runner under Mono (Xvfb for WinForms).
 cd tests/VeriCek.Tests/bin/Debug/net48
-out=$(PATH="$OLDPWD/stubs/bin:$PATH" xvfb-run -a mono xunit.console.exe VeriCek.Tests.dll 2>&1); r=$?; echo "$out"
+out=$(PATH="$OLDPWD/stubs/bin:$PATH" xvfb-run -a mono xunit.console.exe VeriCek.Tests.dll -noshadow 2>&1); r=$?; echo "$out"
 cd "$OLDPWD"
 [ $r -eq 0 ] || rc=1
 read -r t e f s < <(echo "$out" | sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' | tail -1)

@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Office.Core and Extensibility (not the real assemblies): only the members
 // the add-in calls, so that it runs without Office.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 
@@ -52,12 +53,17 @@ namespace Microsoft.Office.Core
     /// <summary>Task pane factory: CreateCTP makes the class whose [ProgId] is given.</summary>
     public sealed class CTPFactory : ICTPFactory
     {
+        /// <summary>Every pane this factory created, in order.</summary>
+        public List<CustomTaskPane> Bolmeler { get; } = new List<CustomTaskPane>();
+
         public CustomTaskPane CreateCTP(string CTPAxID, string CTPTitle, object CTPParentWindow)
         {
             var tip = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return new Type[0]; } })
                 .FirstOrDefault(t => t.GetCustomAttributes(typeof(ProgIdAttribute), false).OfType<ProgIdAttribute>().Any(p => p.Value == CTPAxID))
                 ?? throw new COMException("No class is registered for " + CTPAxID);
-            return new Pane(CTPTitle, Activator.CreateInstance(tip));
+            var bolme = new Pane(CTPTitle, Activator.CreateInstance(tip));
+            Bolmeler.Add(bolme);
+            return bolme;
         }
 
         private sealed class Pane : CustomTaskPane

@@ -19,12 +19,12 @@ namespace Microsoft.Office.Interop.Excel
                 foreach (Worksheet ws in wb.Worksheets)
                 {
                     var data = new X.SheetData();
-                    foreach (var satir in ws.Hucreler.Where(h => h.Value.Deger != null).GroupBy(h => h.Key >> 14).OrderBy(g => g.Key))
+                    foreach (var satir in ws.Hucreler.Where(h => h.Value.Deger != null).GroupBy(h => h.Key >> 15).OrderBy(g => g.Key))
                     {
                         var row = new X.Row { RowIndex = (uint)satir.Key };
                         foreach (var h in satir.OrderBy(h => h.Key))
                         {
-                            var adres = Adres.Sutun((int)(h.Key & 0x3FFF)) + satir.Key;
+                            var adres = Adres.Sutun((int)(h.Key & 0x7FFF)) + satir.Key;
                             var v = h.Value.Deger;
                             row.Append(v is double || v is bool
                                 ? new X.Cell { CellReference = adres, DataType = v is bool ? X.CellValues.Boolean : X.CellValues.Number, CellValue = new X.CellValue(v is bool b ? (b ? "1" : "0") : ((double)v).ToString("R", System.Globalization.CultureInfo.InvariantCulture)) }
