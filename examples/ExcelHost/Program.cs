@@ -96,7 +96,7 @@ internal static class Program
         foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
         {
             var dugmeler = Tum(f).OfType<Button>().Where(b => b.Visible).ToList();
-            var ad = Tum(f).OfType<ComboBox>().FirstOrDefault();
+            var ad = Tum(f).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList);
             if (f.GetType().Name.Contains("MessageBox"))
             {
                 // Mono's message box draws its text itself and keeps it in a private field.
