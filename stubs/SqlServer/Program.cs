@@ -1,0 +1,24 @@
+// Stand-in for SQL Server (not SQL Server): listens on 127.0.0.1 and speaks enough of TDS 7.4 for
+// Mono's System.Data.SqlClient (PRELOGIN without encryption, LOGIN7 with SQL authentication, SQL
+// batches, RPC sp_executesql, attention). Each NAME.db SQLite file in the data folder is the
+// database NAME; the T-SQL the add-in sends is rewritten where SQLite lacks it (Ceviri.cs) and run
+// through Microsoft.Data.Sqlite.
+// Usage: SqlServer.StandIn PORT [DATA_FOLDER]; settings VERICEK_SQL_PORT, VERICEK_SQL_DATA,
+// VERICEK_SQL_USER (default sa), VERICEK_SQL_PASSWORD (required).
+using System.Net;
+using System.Net.Sockets;
+using SqlServer.StandIn;
+
+int port = int.Parse(args.Length > 0 ? args[0] : Environment.GetEnvironmentVariable("VERICEK_SQL_PORT") ?? "14333");
+var ayar = new Ayarlar(
+    Path.GetFullPath(args.Length > 1 ? args[1] : Environment.GetEnvironmentVariable("VERICEK_SQL_DATA") ?? "."),
+    Environment.GetEnvironmentVariable("VERICEK_SQL_USER") ?? "sa",
+    Environment.GetEnvironmentVariable("VERICEK_SQL_PASSWORD") ?? throw new InvalidOperationException("VERICEK_SQL_PASSWORD is not set"));
+var dinleyici = new TcpListener(IPAddress.Loopback, port);
+dinleyici.Start();
+Console.WriteLine($"SQL Server stand-in on 127.0.0.1:{port}, databases in {ayar.Klasor}");
+while (true)
+{
+    var istemci = await dinleyici.AcceptTcpClientAsync();
+    _ = Task.Run(() => new Oturum(istemci, ayar).Calistir());
+}
