@@ -167,7 +167,7 @@ namespace VeriCek
                     var kolonlar = (JObject)profil["kolonlar"];
                     if (tip == "kpi")
                     {
-                        var qr = Query(profil, Sql.AggTotals((JObject)profil["kaynak"], q2, kolonlar), 1);
+                        var qr = Query(profil, Sql.AggTotals(LogoBaglam.Kaynak(profil), q2, kolonlar), 1);
                         var olculer = (kolonlar?["olculer"] as JArray) ?? new JArray();
                         for (int i = 0; i < qr.Columns.Count; i++)
                         {
@@ -194,7 +194,7 @@ namespace VeriCek
                             var olcularA = kolonlar?["olculer"] as JArray;
                             var ol = olcularA != null && olcularA.Count > 0
                                 ? (d["olcu"] != null ? (olcularA.FirstOrDefault(x => (string)x["etiket"] == (string)d["olcu"]) ?? olcularA[0]) : olcularA[0]) : null;
-                            var q = Sql.GroupTop((JObject)profil["kaynak"], q2, grp, (string)ol?["kolon"], (string)ol?["toplama"], dn, (string)d["siralama"]);
+                            var q = Sql.GroupTop(LogoBaglam.Kaynak(profil), q2, grp, (string)ol?["kolon"], (string)ol?["toplama"], dn, (string)d["siralama"]);
                             var qr = Query(profil, q, dn);
                             // Column names are replaced with the group and measure labels so the
                             // sheet and the e-mail show readable headers.
@@ -203,12 +203,12 @@ namespace VeriCek
                         }
                         else if (tip == "tablo")
                         {
-                            var qr = Query(profil, Sql.TopN((JObject)profil["kaynak"], q2, dn), dn);
+                            var qr = Query(profil, Sql.TopN(LogoBaglam.Kaynak(profil), q2, dn), dn);
                             kartlar.Add(new XlsxSheet { Name = dkAd, Title = dkAd, Columns = qr.Columns, Rows = qr.Rows });
                         }
                         else
                         {   // pivot: satırlar+sütunlar+ölçüler tam tablosu
-                            var qr = Query(profil, Sql.BuildTable((JObject)profil["kaynak"], q2, kolonlar, true), 1000000);
+                            var qr = Query(profil, Sql.BuildTable(LogoBaglam.Kaynak(profil), q2, kolonlar, true), 1000000);
                             kartlar.Add(new XlsxSheet { Name = dkAd, Title = dkAd, Columns = qr.Columns, Rows = qr.Rows });
                         }
                     }
@@ -245,7 +245,7 @@ namespace VeriCek
                 // The full table is requested for pivot reports or datasets flagged "ozet".
                 bool all = ((string)rapor["tip"] ?? "tablo") == "pivot" || ((bool?)profil["ozet"] == true);
                 baslik = (string)(rapor["ad"] ?? "Rapor");
-                var qr = Query(profil, Sql.BuildTable((JObject)profil["kaynak"], q2, (JObject)profil["kolonlar"], all), 1000000);
+                var qr = Query(profil, Sql.BuildTable(LogoBaglam.Kaynak(profil), q2, (JObject)profil["kolonlar"], all), 1000000);
                 var sheet = new XlsxSheet { Name = baslik, Title = baslik, Columns = qr.Columns, Rows = qr.Rows };
                 xlsx.Add(sheet);
                 satir = qr.Rows.Count;

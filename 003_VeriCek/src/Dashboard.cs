@@ -86,6 +86,7 @@ namespace VeriCek
             try { ws.Columns.AutoFit(); } catch { }
             try { ((Excel.Range)ws.Columns[1]).ColumnWidth = 28; } catch { }
             try { app.ActiveWindow.DisplayGridlines = false; } catch { }
+            LogoBaglam.BaslikEtiketi(ws, LogoBaglam.PanoBaglamli(pano));
             // The spec is written only for saved dashboards that have an id. Unsaved ones produce
             // a sheet with no refresh link.
             if (pano["id"] != null)
@@ -125,7 +126,7 @@ namespace VeriCek
         {
             JObject pr, fl; Resolve(d, out pr, out fl);
             JObject k = (JObject)pr["kolonlar"];
-            SqlResult sr = Sql.AggTotals((JObject)pr["kaynak"], fl, k);
+            SqlResult sr = Sql.AggTotals(LogoBaglam.Kaynak(pr), fl, k);
 
             List<string> titles = new List<string>();
             // With no measures, a single title is used. That fits a query returning one count
@@ -251,7 +252,7 @@ namespace VeriCek
             Excel.Range head = ws.Range[ws.Cells[r0, 1], ws.Cells[r0, 2]];
             head.Font.Bold = true; head.Interior.Color = CLR_BAND;
 
-            SqlResult sr = Sql.GroupTop((JObject)pr["kaynak"], fl, grup, mKol, toplama, n,
+            SqlResult sr = Sql.GroupTop(LogoBaglam.Kaynak(pr), fl, grup, mKol, toplama, n,
                                         (string)d["siralama"]);
             int rows = 0;
             using (SqlConnection cn = new SqlConnection(
@@ -340,7 +341,7 @@ namespace VeriCek
             int r0 = top + 1, rows = 0, cols = 0;
             // These stay empty when the reader gives no columns, and then FinishTable is skipped.
             Type[] types = new Type[0]; string[] hdrs = new string[0];
-            SqlResult sr = Sql.TopN((JObject)pr["kaynak"], fl, n);
+            SqlResult sr = Sql.TopN(LogoBaglam.Kaynak(pr), fl, n);
             using (SqlConnection cn = new SqlConnection(
                 Conn.SqlClientCs((JObject)pr["baglanti"], (string)pr["id"], null)))
             {

@@ -377,7 +377,7 @@ namespace VeriCek
             {
                 // Unsaved connection and source data are wrapped in a temporary profile so
                 // LogoBaglam.Kaynak can resolve them like a saved dataset.
-                kaynak = LogoBaglam.Kaynak(new JObject { ["id"] = (string)msg["id"] ?? "_preview", ["baglanti"] = baglanti, ["kaynak"] = kaynak }, true);
+                kaynak = LogoBaglam.Kaynak(new JObject { ["id"] = (string)msg["id"] ?? "_preview", ["baglanti"] = baglanti, ["kaynak"] = kaynak, ["sifre"] = msg["sifre"] }, true);
                 // At most 50 rows are shown, and every value is sent as text.
                 string sql = Sql.PreviewSql(kaynak, 50);
                 using (var cn = new SqlConnection(Conn.SqlClientCs(baglanti, "_preview", (string)msg["sifre"])))

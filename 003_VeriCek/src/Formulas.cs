@@ -160,7 +160,7 @@ namespace VeriCek
                     con.Open();
                     // SchemaOnly reads column names and types without fetching rows. The preview
                     // query with 1 only supplies the column list.
-                    using (var cmd = new System.Data.SqlClient.SqlCommand(Sql.PreviewSql((Newtonsoft.Json.Linq.JObject)profil["kaynak"], 1), con))
+                    using (var cmd = new System.Data.SqlClient.SqlCommand(Sql.PreviewSql(LogoBaglam.Kaynak(profil), 1), con))
                     using (var r = cmd.ExecuteReader(System.Data.CommandBehavior.SchemaOnly))
                         for (int i = 0; i < r.FieldCount; i++) d[r.GetName(i)] = r.GetFieldType(i);
                 }
@@ -270,7 +270,7 @@ namespace VeriCek
                 var cl = Criterion(col, types[col], kv.Value);
                 if (cl != null) conds.Add(cl);
             }
-            var q = Sql.Scalar((Newtonsoft.Json.Linq.JObject)profil["kaynak"], new Newtonsoft.Json.Linq.JObject { ["kosullar"] = conds }, fn, measure);
+            var q = Sql.Scalar(LogoBaglam.Kaynak(profil), new Newtonsoft.Json.Linq.JObject { ["kosullar"] = conds }, fn, measure);
             // A null result, as from an aggregate over no matching rows, is returned as 0 rather
             // than blank.
             return Run(profil, q, v => (object)(v == null || v is DBNull ? 0.0 : Convert.ToDouble(v, CultureInfo.InvariantCulture)));
@@ -288,7 +288,7 @@ namespace VeriCek
             // A numeric code is formatted with "R" in the invariant culture, so 1001 becomes
             // "1001" with no grouping or culture decimal mark.
             string v = kod is double dd ? dd.ToString("R", CultureInfo.InvariantCulture) : Convert.ToString(kod, CultureInfo.InvariantCulture);
-            var q = Sql.NameOf((Newtonsoft.Json.Linq.JObject)profil["kaynak"], kod2, ad, v);
+            var q = Sql.NameOf(LogoBaglam.Kaynak(profil), kod2, ad, v);
             return Run(profil, q, v2 => v2 == null || v2 is DBNull ? "" : Convert.ToString(v2, CultureInfo.CurrentCulture));
         }
 

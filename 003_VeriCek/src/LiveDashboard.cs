@@ -259,6 +259,7 @@ namespace VeriCek
                 try { app.CalculateUntilAsyncQueriesDone(); } catch { }
                 try { app.Calculate(); } catch { }
                 try { ((Excel.Worksheet)ds).Visible = Excel.XlSheetVisibility.xlSheetHidden; } catch { }
+                LogoBaglam.BaslikEtiketi(ps, LogoBaglam.PanoBaglamli(pano));
                 try
                 {
                     ((Excel.Worksheet)ps).Activate();

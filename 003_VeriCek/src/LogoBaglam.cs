@@ -264,7 +264,7 @@ namespace VeriCek
             // Entries younger than five minutes are reused. Failed lookups are never cached, so
             // they are retried.
             if (_etkin.TryGetValue(anahtar, out o) && (DateTime.UtcNow - o.Item1).TotalMinutes < 5) return o.Item2;
-            using (var c = new SqlConnection(Conn.SqlClientCs(b, (string)profil["id"]))) { c.Open();
+            using (var c = new SqlConnection(Conn.SqlClientCs(b, (string)profil["id"], (string)profil["sifre"]))) { c.Open();
                 // Prefers the row with the highest ACTIVE value, then the highest period number.
                 using (var cmd = new SqlCommand("SELECT TOP 1 NR FROM L_CAPIPERIOD WHERE FIRMNR=@f ORDER BY ACTIVE DESC, NR DESC", c))
                 { cmd.Parameters.AddWithValue("@f", int.Parse(firma)); var sn = cmd.ExecuteScalar(); if (sn == null || sn is DBNull) throw new Exception(L.T("LOGO'da bu firmanın dönemi yok: ", "LOGO has no period for this company: ") + firma);

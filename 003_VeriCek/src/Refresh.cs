@@ -110,6 +110,8 @@ namespace VeriCek
                 }
                 if (mdl > 0)
                 {
+                    // Bağlamlı model bağlantılarının sorguları önce seçili firma/döneme çevrilir.
+                    LogoBaglam.ModelleriGuncelle(wb);
                     wb.RefreshAll();
                     // Waits for background queries so the full recalculation sees the refreshed
                     // data.

@@ -54,7 +54,7 @@ namespace VeriCek
             var baglanti = (JObject)profil["baglanti"];
             var kolonlar = (JObject)profil["kolonlar"];
             bool ozet = profil["ozet"] != null && (bool)profil["ozet"];
-            var sq = Sql.BuildTable((JObject)profil["kaynak"], filtre, kolonlar, ozet);
+            var sq = Sql.BuildTable(LogoBaglam.Kaynak(profil), filtre, kolonlar, ozet);
             Log.Write("RenderTable: " + (string)profil["ad"] + "  sql=" + (sq.Sql.Length > 90 ? sq.Sql.Substring(0, 90) + "..." : sq.Sql));
 
             string baslik = (string)profil["ad"];
@@ -63,6 +63,7 @@ namespace VeriCek
             string suffix = titleSuffix != null ? " - " + titleSuffix.Replace("—", "-").Trim(' ', '-') : L.T(" - Tablo", " - Table");
             var ws = target ?? NewSheet(app, baslik + suffix);
             Title(ws, baslik + (titleSuffix ?? L.T("  —  Tablo", "  —  Table")));
+            LogoBaglam.BaslikEtiketi(ws, LogoBaglam.Baglamli(profil));
 
             string kodCol = (string)kolonlar?["kod"];
             // Satır 3'te sütun başlıkları.
@@ -286,6 +287,7 @@ namespace VeriCek
             Title(ws, (string)profil["ad"] + "  —  Pivot");
 
             BuildModelPivot(app, wb, ws, profil, filtre, 3, "VCM_" + key, "VCP_" + key, "");
+            LogoBaglam.BaslikEtiketi(ws, LogoBaglam.Baglamli(profil));
             try { ws.Columns.AutoFit(); } catch { }
             Gridless(app);
             // Drill bağlamını kaydet (pivot çıktısında yineleme için ilk boyut).
@@ -361,7 +363,7 @@ namespace VeriCek
             }
 
             string cn = Conn.OledbCs(baglanti, (string)profil["id"]);
-            string sql = Sql.BuildModel((JObject)profil["kaynak"], filtre, kolonlar, ozet);
+            string sql = Sql.BuildModel(LogoBaglam.Kaynak(profil), filtre, kolonlar, ozet);
             // SQL'i Excel'den ÖNCE doğrula: Excel'in MashupException'ı FML içerir, okunamaz.
             ValidateQuery(baglanti, (string)profil["id"], sql);
 
@@ -375,7 +377,7 @@ namespace VeriCek
                 // The connection is created with the data-model flag set, which is what makes
                 // Excel add a new model table; if no new table shows up the failure is turned into
                 // an exception below.
-                wb.Connections.Add2(connName, "VeriCek", cn, sql, Excel.XlCmdType.xlCmdSql, true, false);
+                wb.Connections.Add2(connName, LogoBaglam.ModelAciklama(profil), cn, sql, Excel.XlCmdType.xlCmdSql, true, false);
                 mt = NewModelTable(wb, pre);
                 if (mt == null) throw new Exception(L.T("Model tablosu oluşturulamadı.", "The model table could not be created."));
             }
