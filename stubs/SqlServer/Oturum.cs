@@ -194,7 +194,7 @@ public sealed class Oturum(TcpClient istemci, Ayarlar ayar)
         var y = new Yazici();
         try
         {
-            if (Environment.GetEnvironmentVariable("VERICEK_SQL_LOG") == "1") Console.WriteLine(sql);
+            if (Environment.GetEnvironmentVariable("VERICEK_SQL_LOG") == "1") Console.WriteLine(sql + string.Concat((parametreler ?? []).Select(p => " " + p.Ad + "=" + p.Deger)));
             var ifadeler = Ceviri.Bol(sql);
             for (int i = 0; i < ifadeler.Count; i++)
             {

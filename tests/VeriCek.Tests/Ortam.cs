@@ -29,6 +29,13 @@ namespace VeriCek.Tests
             return d;
         }
 
+        /// <summary>Excel'in eklentiyi yüklediği gibi: Connect.OnConnection uygulamayı verir.</summary>
+        protected void Bagla()
+        {
+            Array bos = new object[0];
+            new Connect().OnConnection(App, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref bos);
+        }
+
         /// <summary>Bölmenin gönderdiği gibi Engine.Handle.</summary>
         protected JObject H(string action, string json = "{}") => JObject.Parse(Engine.Handle(App, action, JObject.Parse(json)));
 

@@ -55,8 +55,7 @@ namespace VeriCek.Tests
             Assert.Equal("2024-01-01", (string)H("logodonemler", "{firma:2}")["items"][0]["bas"]);
 
             App.Workbooks.Add();
-            Array bos = new object[0];
-            new Connect().OnConnection(App, Extensibility.ext_ConnectMode.ext_cm_Startup, null, ref bos);
+            Bagla();
             var s = H("logosec", "{firma:'1',donem:'*'}");
             Assert.Equal("001/etkin dönem", (string)s["etiket"]);
             Assert.Equal("kitap", (string)s["kaynak"]);
