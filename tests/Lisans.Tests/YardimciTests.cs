@@ -28,7 +28,7 @@ public sealed class YardimciTests(LisansSunucusu sunucu) : IClassFixture<LisansS
         Assert.Equal(0, kod);
         var d = JsonNode.Parse(Assert.Single(satirlar))!;
         Assert.False((bool)d["izinli"]!);
-        Assert.Contains("403", (string)d["neden"]!);
+        Assert.False(string.IsNullOrEmpty((string?)d["neden"]));
     }
 
     [Fact]

@@ -19,6 +19,8 @@ namespace VeriCek.Tests
         {
             Environment.SetEnvironmentVariable("VERICEK_HOME", Ev);
             Environment.SetEnvironmentVariable("VERICEK_TEMPLATES", Sablonlar);
+            // Lisans yardımcısı varsayılan yerinde (test klasöründe) yok: kapılar reddeder.
+            Environment.SetEnvironmentVariable("VERICEK_LISANS_EXE", null);
             L.Lang = "tr";
         }
 
@@ -42,6 +44,10 @@ namespace VeriCek.Tests
         /// <summary>Bir iş için kullanılabilecek depodaki JSON dosyası.</summary>
         protected JObject Dosya(string sub, string id) => JObject.Parse(File.ReadAllText(Path.Combine(Ev, sub, id + ".json")));
 
-        public virtual void Dispose() => Environment.SetEnvironmentVariable("VERICEK_HOME", null);
+        public virtual void Dispose()
+        {
+            Lisans.Kapat();
+            Environment.SetEnvironmentVariable("VERICEK_HOME", null);
+        }
     }
 }

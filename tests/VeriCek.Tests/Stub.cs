@@ -17,8 +17,10 @@ namespace VeriCek.Tests
         public Stub(string dosya, params string[] ek)
         {
             var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            _p = Process.Start(new ProcessStartInfo(dosya.EndsWith(".py") ? "python3" : "dotnet",
-                "\"" + Path.Combine(Kok, "stubs", dosya) + "\" " + Port + " " + string.Join(" ", ek)) { UseShellExecute = false });
+            // A stand-in in stubs/ gets its port as the first argument; a command line names it with {port}.
+            var komut = dosya.Contains(" ") ? dosya.Replace("{port}", Port.ToString()).Split(new[] { ' ' }, 2)
+                : new[] { dosya.EndsWith(".py") ? "python3" : "dotnet", "\"" + Path.Combine(Kok, "stubs", dosya) + "\" " + Port + " " + string.Join(" ", ek) };
+            _p = Process.Start(new ProcessStartInfo(komut[0], komut[1]) { UseShellExecute = false });
             for (int i = 0; i < 200; i++)
             {
                 try { using (new TcpClient("127.0.0.1", Port)) return; }
