@@ -65,6 +65,12 @@ namespace VeriCek.Tests
                 Assert.NotNull(ab["sonCalisma"]);
                 Assert.Equal(2, Runner("").kod);
                 Assert.Equal((0, "[]"), Runner("--due"));
+                ab["sonCalisma"] = DateTime.Now.AddDays(-2).ToString("o");
+                File.WriteAllText(Path.Combine(Ev, "abonelikler", id + ".json"), ab.ToString());
+                Abonelik("pano", _pano);
+                (k, o) = Runner("--due");
+                Assert.Equal(1, k);
+                Assert.Equal(id, (string)JArray.Parse(o).Single()["id"]);
 
                 try { Assert.False((bool)H("abrun", "{id:'" + id + "'}")["sonuc"]["ok"]); }
                 finally { Lisans.Kapat(); }
