@@ -6,7 +6,7 @@
 //   dblclick SHEET!A1       a double click on a cell (SheetBeforeDoubleClick)
 //   fx VCTOPLA [args...]    a worksheet function call, args as a JSON array
 //   sheets                  prints the active workbook's sheets, their cells and the status bar
-//   dosya PATH              the path the next file dialog is answered with
+//   dosya PATH              the path the next file dialog (and Excel's Save As) is answered with
 // Message boxes and file dialogs are printed and answered by the host. End of input unloads the add-in.
 using System;
 using System.Linq;
@@ -53,7 +53,7 @@ internal static class Program
             {
                 if (satir.StartsWith("{")) Console.WriteLine(web.Gonder(satir));
                 else if (satir == "sheets") Yazdir(app);
-                else if (satir.StartsWith("dosya ")) _dosya = satir.Substring(6);
+                else if (satir.StartsWith("dosya ")) app.KaydetmeYolu = _dosya = satir.Substring(6);
                 else if (satir.StartsWith("yaz "))
                 {
                     var p = satir.Substring(4).Split(new[] { ' ' }, 2);
