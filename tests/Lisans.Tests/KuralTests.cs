@@ -100,6 +100,54 @@ public sealed class KuralTests(LisansSunucusu sunucu) : IClassFixture<LisansSunu
         Assert.Null(depo.Read());
     }
 
+    /// <summary>Sunucuya giden istekleri sayar.</summary>
+    private sealed class Sayac : DelegatingHandler
+    {
+        public int Adet;
+        public Sayac() : base(new HttpClientHandler()) { }
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
+        {
+            Interlocked.Increment(ref Adet);
+            return base.SendAsync(r, ct);
+        }
+    }
+
+    [Fact]
+    public async Task Red_sonrasi_turlar_geri_cekilerek_yeniden_planlanir()
+    {
+        var dizin = Directory.CreateTempSubdirectory().FullName;
+        var o = new ErpLicensingOptions
+        {
+            ServerUrl = sunucu.Url, SeatlessSession = true, AutomaticEnrollment = false, HeartbeatSec = 3600,
+            CacheFile = Path.Combine(dizin, "c"), OfflineFile = Path.Combine(dizin, "o"),
+            RevokedFile = Path.Combine(dizin, "r"), InstallationFile = Path.Combine(dizin, "i")
+        };
+        var saat = new Microsoft.Extensions.Time.Testing.FakeTimeProvider(T0);
+        var sayac = new Sayac();
+        var kurulum = new InstallationIdentity(o);
+        await using var kapi = new LicenseGate(new HttpErpLicClient(o, kurulum, new HttpClient(sayac)), o,
+            new FileLicenseCache(o), new FileOfflineStore(o, kurulum), clock: saat);
+
+        async Task<int> Bekle(int beklenen)
+        {
+            for (int i = 0; i < 100 && Volatile.Read(ref sayac.Adet) < beklenen; i++) await Task.Delay(20);
+            await Task.Delay(50);
+            return Volatile.Read(ref sayac.Adet);
+        }
+        await kapi.GetStateAsync();
+        Assert.Equal(1, await Bekle(1));
+        // İlk hatadan sonra en az MinDelay'in %90'ı, en çok MinDelay beklenir.
+        saat.Advance(Backoff.MinDelay * 0.85);
+        Assert.Equal(1, await Bekle(2));
+        saat.Advance(Backoff.MinDelay * 0.15);
+        Assert.Equal(2, await Bekle(2));
+        // İkinci hatadan sonra gecikme iki katına çıkar.
+        saat.Advance(Backoff.MinDelay * 1.7);
+        Assert.Equal(2, await Bekle(3));
+        saat.Advance(Backoff.MinDelay * 0.3);
+        Assert.Equal(3, await Bekle(3));
+    }
+
     private static byte[] Zarf(string kid) => Encoding.UTF8.GetBytes(
         $$"""{"kid":"{{kid}}","payload":"{{Convert.ToBase64String("{}"u8)}}","signature":"AAAA"}""");
 }
