@@ -15,12 +15,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; }
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, object options = null)
-        {
-            if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
-        }
+            => Task.FromResult(new CoreWebView2Environment());
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
