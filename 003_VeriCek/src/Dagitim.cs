@@ -376,8 +376,8 @@ namespace VeriCek
                     if (!string.IsNullOrEmpty(drop)) { Directory.CreateDirectory(drop); smtp.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory; smtp.PickupDirectoryLocation = drop; }
                     else
                     {
+                        if (string.IsNullOrWhiteSpace((string)cfg["sunucu"])) throw new Exception(L.T("SMTP sunucusu tanımlı değil.", "SMTP server is not set."));
                         smtp.Host = (string)cfg["sunucu"];
-                        if (string.IsNullOrWhiteSpace(smtp.Host)) throw new Exception(L.T("SMTP sunucusu tanımlı değil.", "SMTP server is not set."));
                         smtp.Port = (int?)cfg["port"] ?? 587;
                         smtp.EnableSsl = (bool?)cfg["ssl"] ?? true;
                         smtp.Timeout = 60000;

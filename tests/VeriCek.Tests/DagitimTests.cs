@@ -116,6 +116,10 @@ namespace VeriCek.Tests
                 Assert.Contains("mudur@vericek.test", ileti);
             }
             Assert.False((bool)H("smtptest", "{to:'x@vericek.test'}")["ok"]);
+            // Sunucu ve pickup klasörü yoksa kodun kendi iletisi döner.
+            H("smtpsave", "{smtp:{gonderen:'rapor@vericek.test'}}");
+            Assert.Equal("SMTP sunucusu tanımlı değil.", (string)H("smtptest", "{to:'x@vericek.test'}")["error"]);
+            Assert.Equal("SMTP server is not set.", (string)H("smtptest", "{to:'x@vericek.test',lang:'en'}")["error"]);
         }
 
         [Fact]
