@@ -113,8 +113,11 @@ namespace VeriCek.Tests
         {
             var bagli = Profil("Bağlı Pivot", "{FIRMA}", "{DONEM}");
             LogoBaglam.Sec("1", "2");
-            Render.RenderPivot(App, bagli, Filtre("[{kolon:'SEHIR',tip:'in',degerler:['İzmir']}]"));
+            // İkinci çalıştırma eski bağlantıyı, yüklediği model tablosuyla birlikte yeniler.
+            for (int i = 0; i < 2; i++) Render.RenderPivot(App, bagli, Filtre("[{kolon:'SEHIR',tip:'in',degerler:['İzmir']}]"));
             var wb = App.ActiveWorkbook;
+            Assert.Single(wb.Connections.Cast<Excel.WorkbookConnection>(), x => x.Name.StartsWith("VCM_"));
+            Assert.Equal(1, wb.Model.ModelTables.Count);
             var c = wb.Connections["VCM_" + bagli["id"].ToString().Replace("-", "_")];
             Assert.Equal("VeriCek|logo|" + bagli["id"] + "|001|02", c.Description);
             var sql = (string)c.OLEDBConnection.CommandText;
@@ -148,6 +151,11 @@ namespace VeriCek.Tests
             Assert.Contains("Ali", hucreler);
             Assert.Single(ws.Shapes.Cast<Excel.Shape>().Where(s => s.Chart != null));
             Assert.Contains(App.ActiveWorkbook.Connections.Cast<Excel.WorkbookConnection>(), c => c.Name.StartsWith("VCDM_"));
+            // Refresh.All'ın kapıdan sonraki yolu: pano aynı sayfada yeniden kurulur, pivot döşemesi hatasız.
+            Dashboard.Render(App, pano, Refresh.Reuse(ws));
+            hucreler = Enumerable.Range(1, 40).SelectMany(r => Enumerable.Range(1, 6).Select(c => ws.Cells[r, c].Value2)).ToList();
+            Assert.Contains("Pivot", hucreler);
+            Assert.DoesNotContain(hucreler.OfType<string>(), h => h.Contains("HATA"));
 
             var canli = JObject.Parse("{id:'p2',ad:'Canlı',canli:true,dilimleyiciler:['SEHIR'],dosemeler:" + dos + "}");
             Dashboard.Render(App, canli);
