@@ -89,8 +89,11 @@ public sealed class ErpLicensingOptions
     public string ServerUrl { get; set; } = "";
     public string Product { get; set; } = "";
     public string? AppVersion { get; set; }
-    /// <summary>İmza anahtarları: kid → ECDSA P-256 açık anahtarı (PEM). Yalnız bunlarla imzalı karar geçerlidir.</summary>
-    public Dictionary<string, string> PublicKeys { get; set; } = new(StringComparer.Ordinal);
+    /// <summary>
+    /// Güvenilen imza anahtarları: kid → ECDSA P-256 açık anahtarı (PEM). Yalnız bunlarla imzalı karar
+    /// geçerlidir. Üreticinin anahtarlarıdır, kütüphaneye aittir: yapılandırma ekleyemez; hiçbiri gönderilmez.
+    /// </summary>
+    internal Dictionary<string, string> PublicKeys { get; } = new(StringComparer.Ordinal);
 
     public string CacheFile { get; set; } = "";
     public string OfflineFile { get; set; } = "";
@@ -129,7 +132,7 @@ public sealed class ErpLicensingOptions
 }
 
 /// <summary>
-/// İmza denetimi: zarfın yükü yalnız yapılandırmadaki, iptal edilmemiş bir anahtarla imzalıysa açılır.
+/// İmza denetimi: zarfın yükü yalnız güvenilen, iptal edilmemiş bir anahtarla imzalıysa açılır.
 /// </summary>
 public static class Imza
 {

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Lisans.Tests;
@@ -6,6 +8,9 @@ namespace Lisans.Tests;
 /// <summary>Lisans yardımcısı, eklentinin başlattığı gibi ayrı süreç olarak, reddeden sunucuya karşı.</summary>
 public sealed class YardimciTests(LisansSunucusu sunucu) : IClassFixture<LisansSunucusu>
 {
+    /// <summary>Sürece ayrıca verilecek ortam değişkenleri.</summary>
+    private readonly Dictionary<string, string> _ortam = new();
+
     private (int Kod, string[] Satirlar) Calistir(string girdi, params string[] args)
     {
         var bilgi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
@@ -13,6 +18,7 @@ public sealed class YardimciTests(LisansSunucusu sunucu) : IClassFixture<LisansS
         foreach (var a in args) bilgi.ArgumentList.Add(a);
         bilgi.Environment["VERICEK_LISANS_DIR"] = Directory.CreateTempSubdirectory().FullName;
         bilgi.Environment["VERICEK_ErpLicensing__ServerUrl"] = sunucu.Url;
+        foreach (var (ad, deger) in _ortam) bilgi.Environment[ad] = deger;
         using var p = Process.Start(bilgi)!;
         p.StandardInput.Write(girdi);
         p.StandardInput.Close();
@@ -59,5 +65,22 @@ public sealed class YardimciTests(LisansSunucusu sunucu) : IClassFixture<LisansS
         Assert.Equal("InvalidFormat", (string)c[4]["iceAktarma"]!);
         Assert.StartsWith("Bilinmeyen istek", (string)c[5]["hata"]!);
         Assert.NotNull(c[6]["hata"]);
+    }
+
+    [Fact]
+    public void Yapilandirmayla_verilen_imza_anahtarina_guvenilmez()
+    {
+        using var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var yuk = "{}"u8.ToArray();
+        var dosya = Path.GetTempFileName();
+        File.WriteAllText(dosya, JsonSerializer.Serialize(new
+        {
+            kid = "k9", payload = Convert.ToBase64String(yuk), signature = Convert.ToBase64String(ec.SignData(yuk, HashAlgorithmName.SHA256))
+        }));
+        _ortam["VERICEK_ErpLicensing__PublicKeys__k9"] = ec.ExportSubjectPublicKeyInfoPem();
+        var (_, s) = Calistir($$"""{"op":"iceaktar","dosya":"{{dosya}}"}""" + "\n");
+        var c = JsonNode.Parse(Assert.Single(s))!;
+        Assert.Equal("UnknownKey", (string)c["iceAktarma"]!);
+        Assert.False((bool)c["izinli"]!);
     }
 }
