@@ -1,5 +1,6 @@
 // Part of the SQL Server stand-in: one client connection (packets, login, batches, RPC, results).
 using System.Globalization;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Data.Sqlite;
@@ -35,7 +36,7 @@ public sealed class Oturum(TcpClient istemci, Ayarlar ayar)
                     switch (tur)
                     {
                         case 0x12: await Gonder(0x04, OnGiris()); break;
-                        case 0x10: await Gonder(0x04, Giris(veri)); break;
+                        case 0x10: await Gonder(0x04, await Giris(veri)); break;
                         case 0x01: await Gonder(0x04, Calistir(Toplu(veri), null)); break;
                         case 0x03: await Gonder(0x04, Rpc(veri)); break;
                         case 0x06: { var y = new Yazici(); y.Done(0x0020, 0, 0xFD); await Gonder(0x04, y.Bayt()); break; }
@@ -109,19 +110,19 @@ public sealed class Oturum(TcpClient istemci, Ayarlar ayar)
         return y.ToArray();
     }
 
-    private byte[] Giris(byte[] v)
+    private async Task<byte[]> Giris(byte[] v)
     {
         string Alan(int i) => Encoding.Unicode.GetString(v, BitConverter.ToUInt16(v, 36 + i * 4), BitConverter.ToUInt16(v, 38 + i * 4) * 2);
         _paketBoyu = Math.Clamp(BitConverter.ToInt32(v, 8), 512, 32767);
         var y = new Yazici();
         try
         {
-            if ((v[25] & 0x80) != 0)
-                throw new SunucuHatasi(18452, 14, "Login failed. Windows authentication is not offered by this SQL Server stand-in; use SQL authentication.");
+            bool windows = (v[25] & 0x80) != 0;
+            if (windows) await WindowsGirisi(v[BitConverter.ToUInt16(v, 78)..][..BitConverter.ToUInt16(v, 80)]);
             var sifreBayt = v.AsSpan(BitConverter.ToUInt16(v, 44), BitConverter.ToUInt16(v, 46) * 2).ToArray();
             for (int i = 0; i < sifreBayt.Length; i++) { var b = (byte)(sifreBayt[i] ^ 0xA5); sifreBayt[i] = (byte)((b << 4) | (b >> 4)); }
             string kullanici = Alan(1), sifre = Encoding.Unicode.GetString(sifreBayt), db = Alan(8);
-            if (kullanici != ayar.Kullanici || sifre != ayar.Sifre)
+            if (!windows && (kullanici != ayar.Kullanici || sifre != ayar.Sifre))
                 throw new SunucuHatasi(18456, 14, $"Login failed for user '{kullanici}'.");
             VeritabaniAc(db.Length == 0 ? "master" : db);
             y.EnvChange(1, _dbAdi, "master");
@@ -136,6 +137,22 @@ public sealed class Oturum(TcpClient istemci, Ayarlar ayar)
             y.Done(0x0002, 0, 0xFD);
         }
         return y.Bayt();
+    }
+
+    /// <summary>Windows authentication: the client's SSPI blobs are answered through GSSAPI (NTLM by
+    /// gss-ntlmssp, users from NTLM_USER_FILE) until the handshake completes or fails.</summary>
+    private async Task WindowsGirisi(byte[] blob)
+    {
+        using var ntlm = new NegotiateAuthentication(new NegotiateAuthenticationServerOptions());
+        while (ntlm.GetOutgoingBlob(blob, out var durum) is var yanit && durum != NegotiateAuthenticationStatusCode.Completed)
+        {
+            if (durum != NegotiateAuthenticationStatusCode.ContinueNeeded || yanit is null)
+                throw new SunucuHatasi(18452, 14, "Login failed. The login is from an untrusted domain and cannot be used with Windows authentication.");
+            var y = new Yazici();
+            y.Sspi(yanit);
+            await Gonder(0x04, y.Bayt());
+            blob = await PaketOku() is (0x11, var sonraki) ? sonraki : [];
+        }
     }
 
     private void VeritabaniAc(string ad)

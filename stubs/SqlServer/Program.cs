@@ -1,6 +1,7 @@
 // Stand-in for SQL Server (not SQL Server): listens on 127.0.0.1 and speaks enough of TDS 7.4 for
-// Mono's System.Data.SqlClient (PRELOGIN without encryption, LOGIN7 with SQL authentication, SQL
-// batches, RPC sp_executesql, attention). Each NAME.db SQLite file in the data folder is the
+// Mono's System.Data.SqlClient (PRELOGIN without encryption, LOGIN7 with SQL authentication or with
+// Windows authentication checked against the users of NTLM_USER_FILE through GSSAPI's NTLM mechanism
+// (gss-ntlmssp), SQL batches, RPC sp_executesql, attention). Each NAME.db SQLite file in the data folder is the
 // database NAME; the T-SQL the add-in sends is rewritten where SQLite lacks it (Ceviri.cs) and run
 // through Microsoft.Data.Sqlite.
 // Usage: SqlServer.StandIn PORT [DATA_FOLDER]; settings VERICEK_SQL_PORT, VERICEK_SQL_DATA,

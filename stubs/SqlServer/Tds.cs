@@ -32,6 +32,7 @@ public sealed class Yazici
 
     public void EnvChange(byte tur, string yeni, string eski) => Uzunluklu(0xE3, y => { y.B(tur); y.BMetin(yeni); y.BMetin(eski); });
     public void Collation() => Uzunluklu(0xE3, y => { y.B(7); y.B(5); y.Ham(Harmanlama); y.B(0); });
+    public void Sspi(byte[] b) => Uzunluklu(0xED, y => y.Ham(b));
     public void LoginAck() => Uzunluklu(0xAD, y =>
     {
         y.B(1); y.Ham([0x74, 0x00, 0x00, 0x04]); y.BMetin("Microsoft SQL Server"); y.Ham([16, 0, 0x07, 0xD0]);

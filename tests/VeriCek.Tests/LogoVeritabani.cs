@@ -21,6 +21,9 @@ namespace VeriCek.Tests
             Directory.CreateDirectory(klasor);
             File.WriteAllBytes(Path.Combine(klasor, "LOGO.db"), new byte[0]);
             Environment.SetEnvironmentVariable("VERICEK_SQL_PASSWORD", Sifre);
+            // Windows kimlik doğrulaması: bu kullanıcı, aynı kullanıcı dosyası hem SqlClient'a hem stand-in'e.
+            File.WriteAllText(Path.Combine(klasor, "ntlm.txt"), "WORKGROUP:" + Environment.UserName + ":" + Sifre + "\n");
+            Environment.SetEnvironmentVariable("NTLM_USER_FILE", Path.Combine(klasor, "ntlm.txt"));
             _sunucu = new Stub("SqlServer/bin/Debug/net10.0/SqlServer.StandIn.dll", "\"" + klasor + "\"");
             Calistir(@"CREATE TABLE L_CAPIFIRM (NR int, NAME nvarchar(50));
                 INSERT INTO L_CAPIFIRM VALUES (1, N'Merkez A.Ş.'), (2, N'Şube Ltd.');

@@ -23,5 +23,13 @@ namespace VeriCek.Tests
             Assert.Contains("Login failed for user 'sa'", (string)yanlis["error"]);
             Assert.Contains("Cannot open database \"YOK\"", (string)H("contest", Mesaj(_db.Baglanti("YOK"), LogoVeritabani.Sifre).ToString())["error"]);
         }
+
+        [Fact]
+        public void Sunucu_sinamasi_Windows_kimlik_dogrulamasiyla()
+        {
+            var t = H("sqltest", new JObject { ["server"] = _db.Sunucu }.ToString());
+            Assert.True((bool)t["ok"], (string)t["error"]);
+            Assert.Equal(new JArray("LOGO"), t["databases"]);
+        }
     }
 }
