@@ -163,8 +163,11 @@ namespace VeriCek.Tests
             var veri = sayfalar.Single(s => s.Name == "Canlı - Veri");
             Assert.Equal(Excel.XlSheetVisibility.xlSheetHidden, veri.Visible);
             var ps = sayfalar.Single(s => s.Name == "Canlı - Pano");
-            Assert.Contains(Enumerable.Range(1, 30).SelectMany(r => Enumerable.Range(1, 12).Select(c => ps.Cells[r, c].Formula as string)),
-                f => f != null && f.StartsWith("=CUBEVALUE("));
+            // Model tablosu sorgunun kolonlarıyla yüklenir: SEHIR dilimleyicisi kurulur, KPI formülleri onun önbelleğini anar.
+            var kpi = Enumerable.Range(1, 30).SelectMany(r => Enumerable.Range(1, 12).Select(c => ps.Cells[r, c].Formula as string))
+                .Where(f => f != null && f.StartsWith("=CUBEVALUE(")).ToList();
+            Assert.NotEmpty(kpi);
+            Assert.All(kpi, f => Assert.Matches(@",Slicer_VCL_\w*_SEHIR\)$", f));
         }
 
         [Fact]
