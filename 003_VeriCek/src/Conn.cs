@@ -18,7 +18,7 @@ namespace VeriCek
             var d = (string)b["veritabani"]; if (!string.IsNullOrEmpty(d)) cs += "Database=" + d + ";";
             if (IsWin(b)) cs += "Integrated Security=true;";
             else cs += "User ID=" + (string)b["kullanici"] + ";Password=" + (inlinePass ?? Cred.Read(profilId)) + ";";
-            cs += "TrustServerCertificate=true;Encrypt=false;Connect Timeout=30;";
+            cs += "TrustServerCertificate=true;Encrypt=true;Connect Timeout=30;";
             return cs;
         }
         public static string MasterCs(JObject b, string inlinePass = null)
@@ -26,7 +26,7 @@ namespace VeriCek
             var cs = "Server=" + (string)b["sunucu"] + ";";
             if (IsWin(b)) cs += "Integrated Security=true;";
             else cs += "User ID=" + (string)b["kullanici"] + ";Password=" + inlinePass + ";";
-            cs += "TrustServerCertificate=true;Encrypt=false;Connect Timeout=15;";
+            cs += "TrustServerCertificate=true;Encrypt=true;Connect Timeout=15;";
             return cs;
         }
         public static string OledbCs(JObject b, string profilId)
@@ -35,7 +35,7 @@ namespace VeriCek
             var d = (string)b["veritabani"]; if (!string.IsNullOrEmpty(d)) cs += "Initial Catalog=" + d + ";";
             if (IsWin(b)) cs += "Integrated Security=SSPI;";
             else cs += "User ID=" + (string)b["kullanici"] + ";Password=" + Cred.Read(profilId) + ";";
-            cs += "TrustServerCertificate=Yes;";
+            cs += "TrustServerCertificate=Yes;Use Encryption for Data=True;";
             return cs;
         }
     }

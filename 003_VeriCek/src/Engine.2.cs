@@ -708,9 +708,9 @@ namespace VeriCek
         {
             try
             {
-                // This uses Windows authentication with encryption off. A null server becomes the
+                // This uses Windows authentication with encryption on. A null server becomes the
                 // empty string, and the connection then fails inside the try.
-                var csb = new SqlConnectionStringBuilder { DataSource = server ?? "", IntegratedSecurity = true, TrustServerCertificate = true, Encrypt = false };
+                var csb = new SqlConnectionStringBuilder { DataSource = server ?? "", IntegratedSecurity = true, TrustServerCertificate = true, Encrypt = true };
                 using (var cn = new SqlConnection(csb.ConnectionString))
                 {
                     cn.Open();

@@ -879,7 +879,7 @@ namespace VeriCek
             {
                 // Only Windows authentication is tried. The server name is placed as given into
                 // the connection string.
-                string cs = "Server=" + server + ";Integrated Security=true;TrustServerCertificate=true;Encrypt=false;";
+                string cs = "Server=" + server + ";Integrated Security=true;TrustServerCertificate=true;Encrypt=true;";
                 using (var cn = new SqlConnection(cs))
                 {
                     cn.Open();

@@ -2,12 +2,13 @@
 using System.Globalization;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Data.Sqlite;
 
 namespace SqlServer.StandIn;
 
-public sealed record Ayarlar(string Klasor, string Kullanici, string Sifre);
+public sealed record Ayarlar(string Klasor, string Kullanici, string Sifre, X509Certificate2 Sertifika);
 
 /// <summary>An error that goes back to the client as an ERROR token.</summary>
 public sealed class SunucuHatasi(int numara, byte sinif, string mesaj) : Exception(mesaj)
@@ -18,7 +19,7 @@ public sealed class SunucuHatasi(int numara, byte sinif, string mesaj) : Excepti
 
 public sealed class Oturum(TcpClient istemci, Ayarlar ayar)
 {
-    private readonly NetworkStream _ag = istemci.GetStream();
+    private Stream _ag = istemci.GetStream();
     private int _paketBoyu = 4096;
     private SqliteConnection? _db;
     private string _dbAdi = "master";
@@ -35,7 +36,11 @@ public sealed class Oturum(TcpClient istemci, Ayarlar ayar)
                     var (tur, veri) = istek;
                     switch (tur)
                     {
-                        case 0x12: await Gonder(0x04, OnGiris()); break;
+                        case 0x12:
+                            bool tls = Sifreleme(veri) is 0x01 or 0x03;
+                            await Gonder(0x04, OnGiris(tls));
+                            if (tls) await TlsKur();
+                            break;
                         case 0x10: await Gonder(0x04, await Giris(veri)); break;
                         case 0x01: await Gonder(0x04, Calistir(Toplu(veri), null)); break;
                         case 0x03: await Gonder(0x04, Rpc(veri)); break;
@@ -92,12 +97,32 @@ public sealed class Oturum(TcpClient istemci, Ayarlar ayar)
         }
     }
 
+    /// <summary>TLS with the stand-in's own certificate: the handshake travels inside PRELOGIN
+    /// packets, then every packet goes through the TLS stream.</summary>
+    private async Task TlsKur()
+    {
+        var sarmal = new OnGirisSarmali(_ag);
+        var tls = new SslStream(sarmal);
+        await tls.AuthenticateAsServerAsync(ayar.Sertifika);
+        sarmal.Bitti = true;
+        _ag = tls;
+    }
+
     // ---------------- login ----------------
 
-    /// <summary>PRELOGIN answer: version, no encryption (Conn.cs sends Encrypt=false), no MARS.</summary>
-    private static byte[] OnGiris()
+    /// <summary>The client's ENCRYPTION option of PRELOGIN (0x02, not supported, when absent).</summary>
+    private static byte Sifreleme(byte[] v)
     {
-        byte[][] secenek = [[16, 0, 0x07, 0xD0, 0, 0], [0x02], [0x00], [], [0x00]];
+        for (int i = 0; i + 4 < v.Length && v[i] != 0xFF; i += 5)
+            if (v[i] == 0x01) return v[(v[i + 1] << 8) | v[i + 2]];
+        return 0x02;
+    }
+
+    /// <summary>PRELOGIN answer: version, encryption on when the client asks for it (else not
+    /// supported), no MARS.</summary>
+    private static byte[] OnGiris(bool tls)
+    {
+        byte[][] secenek = [[16, 0, 0x07, 0xD0, 0, 0], [(byte)(tls ? 0x01 : 0x02)], [0x00], [], [0x00]];
         var y = new MemoryStream();
         int ofs = secenek.Length * 5 + 1;
         for (int i = 0; i < secenek.Length; i++)
@@ -247,4 +272,50 @@ public sealed class Oturum(TcpClient istemci, Ayarlar ayar)
         }
         return y.Bayt();
     }
+}
+
+/// <summary>Carries the TLS handshake records in TDS PRELOGIN packets; after it, passes bytes straight on.</summary>
+sealed class OnGirisSarmali(Stream ag) : Stream
+{
+    public bool Bitti;
+    private byte[] _paket = [];
+    private int _i;
+
+    public override async ValueTask<int> ReadAsync(Memory<byte> b, CancellationToken ct = default)
+    {
+        if (Bitti) return await ag.ReadAsync(b, ct);
+        if (_i == _paket.Length)
+        {
+            var baslik = new byte[8];
+            await ag.ReadExactlyAsync(baslik, ct);
+            _paket = new byte[((baslik[2] << 8) | baslik[3]) - 8];
+            await ag.ReadExactlyAsync(_paket, ct);
+            _i = 0;
+        }
+        int n = Math.Min(b.Length, _paket.Length - _i);
+        _paket.AsMemory(_i, n).CopyTo(b);
+        _i += n;
+        return n;
+    }
+
+    public override async ValueTask WriteAsync(ReadOnlyMemory<byte> b, CancellationToken ct = default)
+    {
+        if (Bitti) { await ag.WriteAsync(b, ct); return; }
+        var p = new byte[b.Length + 8];
+        p[0] = 0x12; p[1] = 1; p[2] = (byte)(p.Length >> 8); p[3] = (byte)p.Length; p[6] = 1;
+        b.CopyTo(p.AsMemory(8));
+        await ag.WriteAsync(p, ct);
+    }
+
+    public override int Read(byte[] b, int o, int n) => ReadAsync(b.AsMemory(o, n)).AsTask().GetAwaiter().GetResult();
+    public override void Write(byte[] b, int o, int n) => WriteAsync(b.AsMemory(o, n)).AsTask().GetAwaiter().GetResult();
+    public override Task FlushAsync(CancellationToken ct) => ag.FlushAsync(ct);
+    public override void Flush() => ag.Flush();
+    public override bool CanRead => true;
+    public override bool CanWrite => true;
+    public override bool CanSeek => false;
+    public override long Length => throw new NotSupportedException();
+    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+    public override long Seek(long o, SeekOrigin s) => throw new NotSupportedException();
+    public override void SetLength(long n) => throw new NotSupportedException();
 }

@@ -1,3 +1,9 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
 namespace VeriCek.Tests
@@ -31,5 +37,31 @@ namespace VeriCek.Tests
             Assert.True((bool)t["ok"], (string)t["error"]);
             Assert.Equal(new JArray("LOGO"), t["databases"]);
         }
+
+        [Fact]
+        public void Baglanti_trafigi_sifreli()
+        {
+            // Aradaki bir aktarıcı hattan geçeni kaydeder: sorgu metni açıkta görünmemeli.
+            var dinleyici = new TcpListener(IPAddress.Loopback, 0);
+            dinleyici.Start();
+            var kayit = new MemoryStream();
+            Task.Run(() =>
+            {
+                var istemci = dinleyici.AcceptTcpClient().GetStream();
+                var sunucu = new TcpClient("127.0.0.1", int.Parse(_db.Sunucu.Split(',')[1])).GetStream();
+                Task.WaitAny(Aktar(istemci, sunucu, kayit), Aktar(sunucu, istemci, kayit));
+            });
+            var b = _db.Baglanti(null);
+            b["sunucu"] = "127.0.0.1," + ((IPEndPoint)dinleyici.LocalEndpoint).Port;
+            var l = H("dblist", Mesaj(b, LogoVeritabani.Sifre).ToString());
+            Assert.True((bool)l["ok"], (string)l["error"]);
+            lock (kayit) Assert.DoesNotContain(BitConverter.ToString(Encoding.Unicode.GetBytes("sys.databases")), BitConverter.ToString(kayit.ToArray()));
+        }
+
+        private static Task Aktar(Stream kaynak, Stream hedef, MemoryStream kayit) => Task.Run(() =>
+        {
+            var t = new byte[8192];
+            for (int n; (n = kaynak.Read(t, 0, t.Length)) > 0; hedef.Write(t, 0, n)) lock (kayit) kayit.Write(t, 0, n);
+        });
     }
 }
