@@ -18,6 +18,7 @@ namespace VeriCek
     public partial class Connect : Extensibility.IDTExtensibility2, IRibbonExtensibility, ICustomTaskPaneConsumer
     {
         internal static Microsoft.Office.Interop.Excel.Application App;
+        [ThreadStatic] private static bool _fceYaziliyor;
 
         static Connect()
         {
@@ -35,11 +36,15 @@ namespace VeriCek
                 catch { return null; }
             };
             // This logs every first-chance exception, including ones caught and handled later. The
-            // try keeps a logging failure from escaping the handler.
+            // try keeps a logging failure from escaping the handler, and the flag keeps the
+            // first-chance exception of a failing write (a locked log file) from being logged again.
             AppDomain.CurrentDomain.FirstChanceException += (s, e) =>
             {
+                if (_fceYaziliyor) return;
+                _fceYaziliyor = true;
                 try { Log.Write("FCE: " + e.Exception.GetType().Name + " - " + e.Exception.Message); }
                 catch { }
+                finally { _fceYaziliyor = false; }
             };
             Log.Write("=== Connect yuklendi; AssemblyResolve kuruldu. dir=" + Path.GetDirectoryName(typeof(Connect).Assembly.Location));
         }

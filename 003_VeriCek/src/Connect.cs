@@ -23,6 +23,7 @@ namespace VeriCek
         Core.ICTPFactory _ctpFactory;
         Core.CustomTaskPane _pane;
         Excel.AppEvents_SheetBeforeDoubleClickEventHandler _dblHandler;
+        [ThreadStatic] static bool _fceYaziliyor;
 
         static Connect()
         {
@@ -39,7 +40,12 @@ namespace VeriCek
             };
             AppDomain.CurrentDomain.FirstChanceException += (s, e) =>
             {
+                // A write that fails (a locked log file) raises a first-chance exception of its
+                // own; that one is not logged again, or the handler would recurse.
+                if (_fceYaziliyor) return;
+                _fceYaziliyor = true;
                 try { Log.Write("FCE: " + e.Exception.GetType().Name + " - " + e.Exception.Message); } catch { }
+                finally { _fceYaziliyor = false; }
             };
             Log.Write("=== Connect yuklendi; AssemblyResolve kuruldu. dir=" + Path.GetDirectoryName(typeof(Connect).Assembly.Location));
         }

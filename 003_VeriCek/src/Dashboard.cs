@@ -306,9 +306,9 @@ namespace VeriCek
                 shape.Width = 420; shape.Height = 240;
             }
             catch (Exception ex) { Log.Ex("Dashboard.chart.shape", ex); }
-            // At least 13 rows are reserved, so short data still leaves room for the 240pt-high
-            // chart before the next block.
-            return r0 + Math.Max(rows, 13);
+            // At least 16 rows are reserved, so short data still leaves room for the 240pt-high
+            // chart (16 rows of the default 15pt height) before the next block.
+            return r0 + Math.Max(rows, 16);
         }
 
         // ============================================================ Pivot blok

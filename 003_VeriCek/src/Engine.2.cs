@@ -30,7 +30,7 @@ namespace VeriCek
             {
                 // Action names are matched case-insensitively. A null action becomes the empty
                 // string and falls through to the unknown-action error instead of throwing.
-                switch ((action ?? "").ToLower())
+                switch ((action ?? "").ToLowerInvariant())
                 {
                     case "ping":
                         string lng = "tr";

@@ -32,7 +32,7 @@ namespace VeriCek
             {
                 // A null action becomes "" and falls through to the unknown-action reply. Matching
                 // ignores case.
-                switch ((action ?? "").ToLower())
+                switch ((action ?? "").ToLowerInvariant())
                 {
                     case "ping":
                         string lang = "tr";

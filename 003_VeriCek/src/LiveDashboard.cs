@@ -177,9 +177,9 @@ namespace VeriCek
                             // table.
                             double gLeft = 24 + D(tpt.TableRange2.Left) + D(tpt.TableRange2.Width);
                             AddPivotChart(ps, tpt, gt.Item1, gTop, gLeft, CH_W, CH_H);
-                            // The chart is about 15 rows tall, so the block is kept at least that
-                            // high even when the table is shorter.
-                            end = Math.Max(end, r + 15);
+                            // The block ends under the chart (20 points down, CH_H tall) even when
+                            // the table is shorter.
+                            while (D(((Excel.Range)ps.Cells[end, 1]).Top) < gTop + 20 + CH_H) end++;
                         }
                         r = end + 2;
                     }

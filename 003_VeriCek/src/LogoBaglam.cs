@@ -384,7 +384,7 @@ namespace VeriCek
             {
                 ((Excel.Workbook)ws.Parent).Names.Item(AD_ETIKET);
                 var a1 = (Excel.Range)ws.Cells[1, 1];
-                string metin = Convert.ToString((object)a1.Value2);
+                string metin = Convert.ToString((object)a1.Formula);
                 // Formula headers are skipped, so a header already linked is not extended again.
                 if (string.IsNullOrEmpty(metin) || metin.StartsWith("=")) return;
                 // Quotes are doubled for the formula literal: Sales "Q1" becomes ="Sales ""Q1""  ·

@@ -328,8 +328,8 @@ namespace VeriCek
             try
             {
                 // Cube field names take the form [table].[column]. The code column is required
-                // here: a null kod gives a name Excel cannot find, the exception is swallowed, and
-                // the pivot is left without fields.
+                // here: a null kod gives a name Excel cannot find, and the exception goes to the
+                // caller, which shows it.
                 pt.CubeFields["[" + tableName + "].[" + (string)kolonlar["kod"] + "]"].Orientation = Excel.XlPivotFieldOrientation.xlRowField;
                 if (kolonlar["ad"] != null && !string.IsNullOrEmpty((string)kolonlar["ad"]))
                     pt.CubeFields["[" + tableName + "].[" + (string)kolonlar["ad"] + "]"].Orientation = Excel.XlPivotFieldOrientation.xlRowField;
@@ -340,8 +340,10 @@ namespace VeriCek
                     pt.AddDataField(pt.CubeFields["[Measures].[" + mn + "]"]);
                 pt.TableStyle2 = "PivotStyleMedium2";
             }
-            catch
+            catch (Exception e)
             {
+                Log.Ex("BuildModelPivot", e);
+                throw;
             }
             // Hesaplama bitene (bağlantı indiriliyor olabilir) kadar bekle.
             try { app.CalculateUntilAsyncQueriesDone(); } catch { }
@@ -463,7 +465,7 @@ namespace VeriCek
 
         static string AggDax(string t)
         {
-            switch ((t ?? "SUM").ToUpper())
+            switch ((t ?? "SUM").ToUpperInvariant())
             {
                 case "AVERAGE": case "AVG": case "ORT": return "AVERAGE";
                 case "MIN": return "MIN";

@@ -218,7 +218,7 @@ namespace VeriCek
         {
             string v;
             if (lit) v = Dt(d);
-            else { v = "@p" + pars.Count; AddP(pars, d); }
+            else { v = "@p" + pars.Count; AddP(pars, d.Date); }
             // The day is added on the server, so a date of 2024-03-05 gives "< 2024-03-06".
             if (plusDay) return Brk(kol) + " " + op + " DATEADD(DAY,1," + v + ")";
             return Brk(kol) + " " + op + " " + v;
@@ -270,6 +270,9 @@ namespace VeriCek
                 DateTime dt = DateTime.Parse(v, CultureInfo.InvariantCulture);
                 if (op == "=")
                     return "(" + DateCmp(kol, ">=", dt, lit, pars, false) + " AND " + DateCmp(kol, "<", dt, lit, pars, true) + ")";
+                // "<> d" leaves out the whole day, as "=" takes it.
+                if (op == "<>")
+                    return "(" + DateCmp(kol, "<", dt, lit, pars, false) + " OR " + DateCmp(kol, ">=", dt, lit, pars, true) + ")";
                 // For whole days, "> d" means ">= d+1" and "<= d" means "< d+1".
                 if (op == ">" || op == "<=")
                     return DateCmp(kol, op == ">" ? ">=" : "<", dt, lit, pars, true);
@@ -278,8 +281,8 @@ namespace VeriCek
             if (vt == "num")
             {
                 decimal d;
-                // Unlike NumCmp, a bad number here throws, and the comma is not normalised.
-                if (!decimal.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out d)) throw new Exception(L.T("sayı anlaşılamadı: ", "number not understood: ") + v);
+                // Unlike NumCmp, a bad number here throws; a comma is the decimal separator, as there.
+                if (!decimal.TryParse(v.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out d)) throw new Exception(L.T("sayı anlaşılamadı: ", "number not understood: ") + v);
                 if (lit) return Brk(kol) + " " + op + " " + d.ToString(CultureInfo.InvariantCulture);
                 string p = "@p" + pars.Count; AddP(pars, d);
                 return Brk(kol) + " " + op + " " + p;
@@ -417,7 +420,7 @@ namespace VeriCek
         static string AggFn(string t)
         {
             // Unknown or missing names fall back to SUM.
-            switch ((t ?? "SUM").ToUpper()) { case "AVERAGE": case "AVG": case "ORT": return "AVG"; case "MIN": return "MIN"; case "MAX": return "MAX"; case "COUNT": case "ADET": return "COUNT"; default: return "SUM"; }
+            switch ((t ?? "SUM").ToUpperInvariant()) { case "AVERAGE": case "AVG": case "ORT": return "AVG"; case "MIN": return "MIN"; case "MAX": return "MAX"; case "COUNT": case "ADET": return "COUNT"; default: return "SUM"; }
         }
 
         /// <summary>

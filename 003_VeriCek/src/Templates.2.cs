@@ -58,7 +58,9 @@ namespace VeriCek
             // dosya adı id ile aynı olmayabilir — içerikten ara
             foreach (string f in Directory.GetFiles(dir, "*.json"))
             {
-                var t = JObject.Parse(File.ReadAllText(f, Encoding.UTF8));
+                JObject t;
+                try { t = JObject.Parse(File.ReadAllText(f, Encoding.UTF8)); }
+                catch (Exception ex) { Log.Ex("Templates.Load " + f, ex); continue; }
                 if ((string)t["id"] == id) return t;
             }
             throw new Exception(L.T("şablon bulunamadı: ", "template not found: ") + id);

@@ -102,8 +102,10 @@ namespace VeriCek
                 // Dosya adı id'den farklı olabilir — içerikten dene.
                 foreach (string g in Directory.GetFiles(klasor.Item1, "*.json"))
                 {
-                    // Unlike List, an invalid JSON file here throws and ends the search.
-                    JObject p = JObject.Parse(File.ReadAllText(g, Encoding.UTF8));
+                    // As in List, an invalid JSON file is logged and skipped.
+                    JObject p;
+                    try { p = JObject.Parse(File.ReadAllText(g, Encoding.UTF8)); }
+                    catch (Exception ex) { Log.Ex("Templates.Load " + g, ex); continue; }
                     if ((string)p["id"] == id) return p;
                 }
             }

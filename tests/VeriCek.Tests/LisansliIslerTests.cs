@@ -126,6 +126,7 @@ namespace VeriCek.Tests
             Assert.Contains("Provider=MSOLEDBSQL", (string)c.OLEDBConnection.Connection);
             var pt = ((Excel.PivotTables)Sayfa.PivotTables()).Cast<Excel.PivotTable>().Single();
             Assert.Equal(Excel.XlPivotFieldOrientation.xlRowField, pt.CubeFields["[" + c.Name + "].[KOD]"].Orientation);
+            Assert.Equal("MIN", Turkce(() => typeof(Render).GetMethod("AggDax", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "min" })));
 
             LogoBaglam.Sec("2", "1");
             Assert.Equal(1, LogoBaglam.ModelleriGuncelle(wb));
@@ -138,7 +139,7 @@ namespace VeriCek.Tests
         {
             var p = Profil("Satış");
             string rp = (string)H("savereport", "{rapor:{ad:'Cari',veriSetiId:'" + p["id"] + "'}}")["id"];
-            string dos = "[{raporId:'" + rp + "',tip:'kpi'},{raporId:'" + rp + "',tip:'grafik',n:2,baslik:'En iyi'},{raporId:'" + rp + "',tip:'tablo',n:2,baslik:'İlk'},{raporId:'" + rp + "',tip:'pivot',baslik:'Pivot'}]";
+            string dos = "[{raporId:'" + rp + "',tip:'kpi'},{raporId:'" + rp + "',tip:'grafik',n:2,baslik:'En iyi'},{raporId:'" + rp + "',tip:'tablo',n:2,baslik:'İlk',grafik:true},{raporId:'" + rp + "',tip:'pivot',baslik:'Pivot'}]";
             var pano = JObject.Parse("{id:'p1',ad:'Yönetim',dosemeler:" + dos + "}");
             Dashboard.Render(App, pano);
             var ws = Sayfa;
@@ -150,6 +151,7 @@ namespace VeriCek.Tests
             Assert.Equal(new object[] { "KOD", "Tutar", "C2", 200.0, "C1", 150.0 }, new[] { 6, 7, 12, 13, 18, 19 }.Select(i => hucreler[grafik + i]));
             Assert.Contains("Ali", hucreler);
             Assert.Single(ws.Shapes.Cast<Excel.Shape>().Where(s => s.Chart != null));
+            GrafikBaslikUstunde(ws, "İlk");
             Assert.Contains(App.ActiveWorkbook.Connections.Cast<Excel.WorkbookConnection>(), c => c.Name.StartsWith("VCDM_"));
             // Refresh.All'ın kapıdan sonraki yolu: pano aynı sayfada yeniden kurulur, pivot döşemesi hatasız.
             Dashboard.Render(App, pano, Refresh.Reuse(ws));
@@ -163,11 +165,27 @@ namespace VeriCek.Tests
             var veri = sayfalar.Single(s => s.Name == "Canlı - Veri");
             Assert.Equal(Excel.XlSheetVisibility.xlSheetHidden, veri.Visible);
             var ps = sayfalar.Single(s => s.Name == "Canlı - Pano");
+            GrafikBaslikUstunde(ps, "Pivot");
             // Model tablosu sorgunun kolonlarıyla yüklenir: SEHIR dilimleyicisi kurulur, KPI formülleri onun önbelleğini anar.
             var kpi = Enumerable.Range(1, 30).SelectMany(r => Enumerable.Range(1, 12).Select(c => ps.Cells[r, c].Formula as string))
                 .Where(f => f != null && f.StartsWith("=CUBEVALUE(")).ToList();
             Assert.NotEmpty(kpi);
             Assert.All(kpi, f => Assert.Matches(@",Slicer_VCL_\w*_SEHIR\)$", f));
+        }
+
+        /// <summary>Hiçbir grafik, başlığı verilen bloğun başlık satırına taşmaz.</summary>
+        private static void GrafikBaslikUstunde(Excel.Worksheet ws, string baslik)
+        {
+            double t = Convert.ToDouble(ws.Cells[Enumerable.Range(1, 99).First(r => ws.Cells[r, 1].Value2 as string == baslik), 1].Top);
+            Assert.DoesNotContain(ws.Shapes.Cast<Excel.Shape>(), s => s.Chart != null && Convert.ToDouble(s.Top) < t && Convert.ToDouble(s.Top) + Convert.ToDouble(s.Height) > t);
+        }
+
+        /// <summary>Türkçe kültürde çalıştırır: "min" büyüyünce "MİN" olur.</summary>
+        private static T Turkce<T>(Func<T> f)
+        {
+            var k = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try { return f(); } finally { System.Threading.Thread.CurrentThread.CurrentCulture = k; }
         }
 
         [Fact]
@@ -177,6 +195,7 @@ namespace VeriCek.Tests
             string id = (string)p["id"];
             object K(params object[] a) => FormulaEngine.Aggregate(id, "Tutar", "SUM", Ciftler(a));
             Assert.Equal(375.5, K());
+            Assert.Equal(25.5, Turkce(() => FormulaEngine.Aggregate(id, "Tutar", "min", Ciftler())));
             Assert.Equal(350.0, K("KOD", "C1|C2"));
             Assert.Equal(250.0, K("TARIH", "01.02.2024..28.02.2024"));
             Assert.Equal(350.0, K("TUTAR", ">=50", "KOD", "<>C3"));
