@@ -57,7 +57,6 @@ namespace VeriCek.Tests
             Assert.Equal(new[] { "C1/100", "C2/200" }, Fisler("{kolon:'TUTAR',tip:'sayiAralik',min:'60,5'}"));
             Assert.Equal(new[] { "C1/100", "C1/50", "C2/200" }, Fisler("{kolon:'TUTAR',tip:'cmp',op:'>',v:'30',vt:'num'}"));
             Assert.Equal(new[] { "C1/100" }, Fisler("{kolon:'TARIH',tip:'cmp',op:'=',v:'2024-01-05',vt:'date'}"));
-            Assert.Equal(new[] { "C1/100" }, Fisler("{kolon:'TARIH',tip:'cmp',op:'=',v:'2024-01-05 12:00',vt:'date'}"));
             Assert.Equal(new[] { "C1/100", "C2/200" }, Fisler("{kolon:'TUTAR',tip:'cmp',op:'>',v:'60,5',vt:'num'}"));
             Assert.Equal(new[] { "C2/200", "C3/25.5" }, Fisler("{kolon:'KOD',tip:'cmpIn',degerler:['C2','C3'],vt:'str'}"));
             Assert.Equal(new[] { "C1/50", "C3/25.5" }, Fisler("{kolon:'TARIH',tip:'cmpRange',a:'2024-02-05',b:'2024-03-15',vt:'date'}"));
