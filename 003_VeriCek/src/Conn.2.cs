@@ -64,7 +64,7 @@ namespace VeriCek
                 s += "Integrated Security=SSPI;";
             else
                 s += "User ID=" + (string)b["kullanici"] + ";Password=" + Cred.Read(profilId) + ";";
-            s += "Use Encryption for Data=True;";
+            s += "Encrypt=Yes;";
             return s;
         }
     }

@@ -35,7 +35,7 @@ namespace VeriCek
             var d = (string)b["veritabani"]; if (!string.IsNullOrEmpty(d)) cs += "Initial Catalog=" + d + ";";
             if (IsWin(b)) cs += "Integrated Security=SSPI;";
             else cs += "User ID=" + (string)b["kullanici"] + ";Password=" + Cred.Read(profilId) + ";";
-            cs += "TrustServerCertificate=Yes;Use Encryption for Data=True;";
+            cs += "TrustServerCertificate=Yes;Encrypt=Yes;";
             return cs;
         }
     }
