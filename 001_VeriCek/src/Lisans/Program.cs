@@ -48,12 +48,11 @@ internal static class Program
         Directory.CreateDirectory(dizin);
 
         // Daily rolling with 14 files kept holds about two weeks of logs.
-        int esik = 14;
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Information()
             .WriteTo.File(
                 Path.Combine(dizin, "lisans-.log"),
-                retainedFileCountLimit: esik,
+                retainedFileCountLimit: 14,
                 rollingInterval: RollingInterval.Day)
             .CreateLogger();
 
@@ -89,7 +88,7 @@ internal static class Program
                     await stdout.WriteLineAsync(Json(cevap));
                     // Gerekli always sets "ok", so the cast cannot see null. Exit code 3 means
                     // refused, and 1 means a startup or query failure.
-                    return (bool)cevap["ok"]! ? 0 : 3;
+                    return (bool)cevap["ok"]! ? 0 : Kilitli;
                 }
 
                 Log.Information("VeriCek.Lisans sunucu kipi basladi (pid {Pid})", Environment.ProcessId);
@@ -174,7 +173,7 @@ internal static class Program
             "gerekli" => await Gerekli(kapi, (string?)istek["modul"] ?? ""),
             "kayit" => await EslestirmeyiDene(sp, kapi),
             "iceaktar" => await Iceaktar(sp, kapi, (string?)istek["dosya"] ?? ""),
-            var op => new JsonObject { ["hata"] = $"Bilinmeyen istek: {(string?)istek["op"]}" }
+            var op => new JsonObject { ["hata"] = $"Bilinmeyen istek: {op}" }
         };
     }
 
