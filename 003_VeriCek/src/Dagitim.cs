@@ -213,7 +213,7 @@ namespace VeriCek
                         }
                     }
                 }
-                if (kpis.Count > 0) xlsx.Add(new XlsxSheet { Name = L.T("Özet", "Summary"), Title = baslik, Columns = new List<string> { L.T("Gösterge", "Indicator"), L.T("Değer", "Value") }, Rows = kpis.Select(k => new object[] { k.Item1, (object)k.Item2 }).ToList() });
+                if (kpis.Count > 0) xlsx.Add(new XlsxSheet { Name = L.T("Özet", "Summary"), Title = baslik, Columns = new List<string> { L.T("Gösterge", "Indicator"), L.T("Değer", "Value") }, Rows = kpis.Select(k => new object[] { k.Item1, k.Item2 }).ToList() });
                 xlsx.AddRange(kartlar);
                 // Only tile sheets count toward the row total; the KPI summary rows are not
                 // included.

@@ -246,8 +246,7 @@ namespace VeriCek
                 return r0;
             }
 
-            string gCol = grup;
-            ((Excel.Range)ws.Cells[r0, 1]).Value2 = gCol;
+            ((Excel.Range)ws.Cells[r0, 1]).Value2 = grup;
             ((Excel.Range)ws.Cells[r0, 2]).Value2 = mAd;
             Excel.Range head = ws.Range[ws.Cells[r0, 1], ws.Cells[r0, 2]];
             head.Font.Bold = true; head.Interior.Color = CLR_BAND;

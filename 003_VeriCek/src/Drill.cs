@@ -133,7 +133,7 @@ namespace VeriCek
             int next = level + 1;
             // The profile is deep-cloned so that switching ozet and rewriting kolonlar here never
             // alters the stored profile other sheets read.
-            var pr = (JObject)((JToken)Store.Load("profiller", dsId)).DeepClone();
+            var pr = (JObject)Store.Load("profiller", dsId).DeepClone();
             if (next < dims.Count)
             {
                 // Gelecek boyut = zincirdeki SONRAKİ boyut (KOD→SEMT→KNK1→KNK2)

@@ -273,7 +273,7 @@ namespace VeriCek
             var q = Sql.Scalar(LogoBaglam.Kaynak(profil), new Newtonsoft.Json.Linq.JObject { ["kosullar"] = conds }, fn, measure);
             // A null result, as from an aggregate over no matching rows, is returned as 0 rather
             // than blank.
-            return Run(profil, q, v => (object)(v == null || v is DBNull ? 0.0 : Convert.ToDouble(v, CultureInfo.InvariantCulture)));
+            return Run(profil, q, v => v == null || v is DBNull ? 0.0 : Convert.ToDouble(v, CultureInfo.InvariantCulture));
         }
 
         public static object Name(object veriSeti, object kod)

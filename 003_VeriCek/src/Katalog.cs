@@ -89,10 +89,10 @@ namespace VeriCek
             // The clone keeps the caller's object intact; removing "yayin" makes the hash depend
             // only on content, so publishing (which rewrites yayin) does not change it and catalog
             // and local copies with different publish stamps still compare equal.
-            var c = (JObject)((JToken)o).DeepClone();
+            var c = (JObject)o.DeepClone();
             c.Remove("yayin");
             using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(((JToken)c).ToString(Formatting.None))))
+                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(c.ToString(Formatting.None))))
                     .Replace("-", "").Substring(0, 16);
         }
 
@@ -179,14 +179,14 @@ namespace VeriCek
                 // and is copied back locally instead of a new one.
                 if (ka == null || Hash(ka) != h)
                 {
-                    var copy = (JObject)((JToken)lo).DeepClone();
+                    var copy = (JObject)lo.DeepClone();
                     copy["yayin"] = yayinBilgi;
                     SaveAt(root, it.Item1, it.Item2, copy);
                 }
                 else yayinBilgi = (JObject)ka["yayin"];
                 // The local copy receives a clone of the stamp, so its stored hash matches its
                 // content and later checks see it as unchanged.
-                lo["yayin"] = ((JToken)yayinBilgi).DeepClone();
+                lo["yayin"] = yayinBilgi.DeepClone();
                 Store.Save(it.Item1, it.Item2, lo);
                 yayinlanan.Add(new JObject { ["tur"] = it.Item1, ["id"] = it.Item2, ["ad"] = lo["ad"], ["surum"] = surum });
             }
@@ -224,7 +224,7 @@ namespace VeriCek
                 JObject ka = LoadAt(root, it.Item1, it.Item2);
                 // Saved as a clone, including the catalog "yayin" stamp, so the local item counts
                 // as unchanged afterwards.
-                var copy = (JObject)((JToken)ka).DeepClone();
+                var copy = (JObject)ka.DeepClone();
                 Store.Save(it.Item1, it.Item2, copy);
                 alinan.Add(new JObject { ["tur"] = it.Item1, ["id"] = it.Item2, ["ad"] = ka["ad"], ["surum"] = Surum(ka) });
                 if (it.Item1 == "profiller")

@@ -258,11 +258,11 @@ namespace VeriCek
                 // The data sheet is hidden only after that.
                 try { app.CalculateUntilAsyncQueriesDone(); } catch { }
                 try { app.Calculate(); } catch { }
-                try { ((Excel.Worksheet)ds).Visible = Excel.XlSheetVisibility.xlSheetHidden; } catch { }
+                try { ds.Visible = Excel.XlSheetVisibility.xlSheetHidden; } catch { }
                 LogoBaglam.BaslikEtiketi(ps, LogoBaglam.PanoBaglamli(pano));
                 try
                 {
-                    ((Excel.Worksheet)ps).Activate();
+                    ps.Activate();
                     app.ActiveWindow.DisplayGridlines = false;
                 }
                 catch { }

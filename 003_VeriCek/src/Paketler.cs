@@ -146,7 +146,7 @@ namespace VeriCek
                         if (kay[alan] != null) kay[alan] = LogoBaglam.YerTutucuya((string)kay[alan], firma, donem);
                     // The fixed company and period are stored only when the rewritten source is
                     // picker-bound. Each profile gets its own copy.
-                    if (LogoBaglam.Baglamli(kay)) kay["logo"] = ((JToken)keep).DeepClone();
+                    if (LogoBaglam.Baglamli(kay)) kay["logo"] = keep.DeepClone();
                 }
                 prof["ad"] = Eki((string)prof["ad"]);
                 var sabl = prof["sablon"] as JObject; if (sabl != null) sabl["baglamli"] = true;

@@ -132,7 +132,7 @@ namespace VeriCek
         {
             // The stored profile is deep-cloned so the spec overrides below never change the
             // cached profile.
-            var p = (JObject)((JToken)Store.Load("profiller", (string)spec["ds"])).DeepClone();
+            var p = (JObject)Store.Load("profiller", (string)spec["ds"]).DeepClone();
             var kol = spec["kolonlar"] as JObject;
             if (kol != null) p["kolonlar"] = kol;
             // A missing ozet means false; an explicit value is cast to bool.

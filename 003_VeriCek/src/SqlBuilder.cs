@@ -22,7 +22,7 @@ namespace VeriCek
             string baseFrom = BaseSelect(kaynak, where.Length > 0);
             r.Sql = where.Length > 0 ? baseFrom + " WHERE " + where : baseFrom;
             if (ozet)
-                r.Sql = Agg(r.Sql, (JObject)kolonlar);
+                r.Sql = Agg(r.Sql, kolonlar);
             return r;
         }
 
@@ -36,7 +36,7 @@ namespace VeriCek
             string baseFrom = BaseSelect(kaynak, where.Length > 0);
             string sel = where.Length > 0 ? baseFrom + " WHERE " + where : baseFrom;
             if (ozet)
-                sel = Agg(sel, (JObject)kolonlar);
+                sel = Agg(sel, kolonlar);
             return sel;
         }
 

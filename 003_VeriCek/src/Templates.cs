@@ -239,10 +239,10 @@ namespace VeriCek
                                                    Dictionary<string, string> map)
         {
             List<JToken> ps = (tpl["parametreler"] as JArray ?? new JArray()).ToList();
-            JToken fdef = ps.FirstOrDefault(d => ce(d) == "logofirma")
+            JToken fdef = ps.FirstOrDefault(d => Tip(d) == "logofirma")
                 ?? throw new Exception(L.T("bu paket firma seçicili kurulamaz (firma parametresi yok)",
                                            "this pack cannot be installed with the company picker (no company parameter)"));
-            JToken ddef = ps.FirstOrDefault(d => ce(d) == "logodonem");
+            JToken ddef = ps.FirstOrDefault(d => Tip(d) == "logodonem");
             // The company parameter is mapped to the literal text "{FIRMA}", and the period to
             // "{DONEM}" when one exists. The SQL therefore keeps those tags instead of fixed
             // numbers. Other parameters are still replaced with their values.
@@ -357,7 +357,7 @@ namespace VeriCek
                     if (ks["ad"] != null) ks["ad"] = sqlOf((string)ks["ad"]);
                     // Bağlamlı kurulumda seçilen firma/dönem kaynağa yazılır.
                     if (logo != null && LogoBaglam.Baglamli(ks))
-                        ks["logo"] = ((JToken)logo).DeepClone();
+                        ks["logo"] = logo.DeepClone();
                 }
                 if (konsolide)
                 {
@@ -368,7 +368,7 @@ namespace VeriCek
                     bos.Insert(0, "Firma"); kl["boyutlar"] = bos;
                     vs["kolonlar"] = kl;
                     JArray fl = Sql.NormalizeFiltreler(vs["filtreler"]);
-                    fl.Insert(0, (JToken)new JObject { ["tip"] = "set", ["etiket"] = L.T("Firma", "Company"), ["kolon"] = "Firma" });
+                    fl.Insert(0, new JObject { ["tip"] = "set", ["etiket"] = L.T("Firma", "Company"), ["kolon"] = "Firma" });
                     vs["filtreler"] = fl;
                 }
                 // Kaynak şablon bilgisi: hangi paketten, hangi sürüm ve
@@ -570,7 +570,7 @@ namespace VeriCek
             return s;
         }
 
-        internal static string ce(JToken d)
+        internal static string Tip(JToken d)
         {
             return ((string)d["tip"] ?? "").ToLowerInvariant();
         }
