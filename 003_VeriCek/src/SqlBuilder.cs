@@ -5,6 +5,9 @@ using Newtonsoft.Json.Linq;
 
 namespace VeriCek
 {
+    /// <summary>
+    /// SQL text with its parameters as ordered name/value pairs.
+    /// </summary>
     public class SqlResult
     {
         public string Sql;
