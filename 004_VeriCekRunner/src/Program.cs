@@ -35,8 +35,7 @@ namespace VeriCek.Runner
                 // Every element must carry a boolean "ok"; a missing or null "ok" throws here and
                 // the catch turns it into exit code 1. An empty result from --due counts as all
                 // succeeded and exits 0.
-                bool hepsiOk = sonuc.All(x => (bool)x["ok"]);
-                return hepsiOk ? 0 : 1;
+                return sonuc.All(x => (bool)x["ok"]) ? 0 : 1;
             }
             catch (Exception ex)
             {
