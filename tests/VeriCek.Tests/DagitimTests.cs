@@ -42,7 +42,7 @@ namespace VeriCek.Tests
             string id = Abonelik("report", _rapor);
             using (new Stub("lisans_sunucusu.py"))
             {
-                Environment.SetEnvironmentVariable("VERICEK_LISANS_EXE", Path.Combine(Stub.Kok, "001_VeriCek", "bin", "Debug", "net10.0", "VeriCek.Lisans"));
+                Environment.SetEnvironmentVariable("VERICEK_LISANS_EXE", Path.Combine(Stub.Kok, "VeriCek.Lisans", "bin", "Debug", "net10.0", "VeriCek.Lisans"));
                 Environment.SetEnvironmentVariable("VERICEK_LISANS_DIR", Yeni("lisans"));
                 (int kod, string cikti) Runner(string a)
                 {

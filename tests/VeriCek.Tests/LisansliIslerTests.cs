@@ -33,7 +33,7 @@ namespace VeriCek.Tests
             using (new Stub("lisans_sunucusu.py"))
             {
                 var p = Profil("Satış");
-                Environment.SetEnvironmentVariable("VERICEK_LISANS_EXE", Path.Combine(Stub.Kok, "001_VeriCek", "bin", "Debug", "net10.0", "VeriCek.Lisans"));
+                Environment.SetEnvironmentVariable("VERICEK_LISANS_EXE", Path.Combine(Stub.Kok, "VeriCek.Lisans", "bin", "Debug", "net10.0", "VeriCek.Lisans"));
                 Environment.SetEnvironmentVariable("VERICEK_LISANS_DIR", Yeni("lisans"));
                 try
                 {
